@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
+using Crestron.DeviceDrivers.EntityModel;
 using Crestron.SimplSharp;
+using SOLNOTEC.SDK.Host;
 using SOLNOTEC.License;
 using SOLNOTEC.Support;
 using Xunit;
@@ -57,15 +59,22 @@ public class LicenseTests
     }
 
     [Fact]
-    public void Platform_version_comes_from_the_ver_answer_and_the_default_decides_without_one()
+    public void Platform_version_comes_from_the_ver_answer_and_native_pools_need_the_marker_and_4_14()
     {
+        var args = new DriverControllerCreationArgs() { DriverDataDirectoryPath = Directory.CreateTempSubdirectory().FullName };
+        File.WriteAllText(Path.Combine(args.DriverDataDirectoryPath, CPLLCSDKConstants.constantNative), string.Empty);
+
+        // The version is read three times at most, and kept once known.
         CrestronConsole.Version = null;
         Assert.True(SOLNOTECHomeVersion.atLeast(4, 14, unknown: true));
-        Assert.False(SOLNOTECHomeVersion.atLeast(4, 14));
+        Assert.False(CPLLCSDKExtension.nativePools(args));
 
         CrestronConsole.Version = "4.14.2";
         Assert.Equal("4.14.2", SOLNOTECHomeVersion.version());
-        Assert.True(SOLNOTECHomeVersion.atLeast(4, 14));
         Assert.False(SOLNOTECHomeVersion.atLeast(4, 15, unknown: true));
+        Assert.True(CPLLCSDKExtension.nativePools(args));
+
+        File.Delete(Path.Combine(args.DriverDataDirectoryPath, CPLLCSDKConstants.constantNative));
+        Assert.False(CPLLCSDKExtension.nativePools(args));
     }
 }

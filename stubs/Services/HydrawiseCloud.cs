@@ -4,14 +4,11 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
-using System.Net;
-using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 
 namespace Stubs
 {
-    public class HydrawiseCloud : IDisposable
+    public class HydrawiseCloud : LoopbackService
     {
         public const long ControllerId = 1001;
         public const string ControllerName = "Home";
@@ -38,20 +35,12 @@ namespace Stubs
         public Action<string> onCommand;
 
         private readonly string mApiKey;
-        private readonly HttpListener mListener = new HttpListener();
 
-        public HydrawiseCloud(int port, string apiKey, IEnumerable<string> zoneNames)
+        public HydrawiseCloud(int port, string apiKey, IEnumerable<string> zoneNames) : base(port, "api/v1/")
         {
             mApiKey = apiKey;
             foreach (string name in zoneNames) { add(name); }
-
-            Url = $"http://127.0.0.1:{port}/api/v1/";
-            mListener.Prefixes.Add(Url);
-            mListener.Start();
-            new Thread(serve) { IsBackground = true }.Start();
         }
-
-        public string Url { get; }
 
         public Zone add(string name)
         {
@@ -64,28 +53,7 @@ namespace Stubs
             }
         }
 
-        public void Dispose()
-        {
-            mListener.Close();
-        }
-
-        private void serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try { context = mListener.GetContext(); } catch (Exception) { return; }
-
-                (int status, object body) = answer(context.Request.QueryString);
-                byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(body));
-                context.Response.StatusCode = status;
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            }
-        }
-
-        private (int, object) answer(NameValueCollection query)
+        protected override (int, object) answer(NameValueCollection query)
         {
             if (query["api_key"] != mApiKey) { return (401, new { error_msg = "unauthorized" }); }
 

@@ -281,7 +281,7 @@ namespace SOLNOTEC.SDK.Host
                     return false;
                 }
 
-                return SOLNOTEC.License.SOLNOTECHomeVersion.atLeast(4, 14, printError: false);
+                return SOLNOTEC.License.SOLNOTECHomeVersion.atLeast(4, 14, unknown: false);
             }
             catch (System.Exception)
             {

@@ -270,7 +270,7 @@ namespace SOLNOTEC.SDK.Hydrawise
 
             // On link failure each error key is added once only, so repeated calls do not throw on
             // a duplicate key.
-            if (!mHydrawise.Link(uri, token, private_api))
+            if (!mHydrawise.Link(token, private_api, uri))
             {
                 if (hasAddressError && !eDict.ContainsKey(attributeURL))
                 {
