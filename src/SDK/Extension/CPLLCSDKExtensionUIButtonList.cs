@@ -8,7 +8,6 @@ namespace SOLNOTEC.SDK.Extension
     public class CPLLCSDKExtensionUIButtonList
     {
         #region "Public data"
-        public readonly string CoverType;
         public readonly string Item;
         public readonly int Join;
 
@@ -23,7 +22,6 @@ namespace SOLNOTEC.SDK.Extension
         public CPLLCSDKExtensionUIButtonList(CPLLCSDKNode comms, string coverType, int join, string item, int number)
         {
             mComms = comms;
-            CoverType = coverType;
             Join = join;
             Item = item;
             Names = new string[number];
