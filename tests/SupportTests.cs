@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using SOLNOTEC.Support;
 using Xunit;
@@ -33,6 +34,18 @@ public class AnalogTests
             Assert.True(SpinWait.SpinUntil(() => analog.uShortValue == 20, 4000));
             Thread.Sleep(50);
             lock (values) { Assert.Equal((ushort)20, values.Last()); }
+
+            // A tick of the old ramp that waits on the lock while a new ramp starts must not
+            // cancel the new one.
+            analog.updateAnalog(500);
+            object sync = typeof(SOLNOTECAnalog).GetField("mLock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(analog);
+            analog.Ramp(1000);
+            lock (sync)
+            {
+                Thread.Sleep(250);
+                analog.Ramp(200);
+            }
+            Assert.True(SpinWait.SpinUntil(() => analog.uShortValue == 200, 4000));
         }
 
         Assert.Equal(SOLNOTECAnalog.Crestron100Percent, SOLNOTECAnalog.ToCrestron(100));

@@ -162,10 +162,10 @@ namespace SOLNOTEC.Support
                     {
                         lock (mLock)
                         {
-                            // Operation superceded - just halt
+                            // Operation superceded - just halt; the stop() that superseded it already
+                            // released this timer, and another stop() would cancel the new one
                             if (sync != iTimer)
                             {
-                                stop();
                                 return;
                             }
 
@@ -295,10 +295,10 @@ namespace SOLNOTEC.Support
                     {
                         lock (mLock)
                         {
-                            // Operation superceded - just halt
+                            // Operation superceded - just halt; the stop() that superseded it already
+                            // released this timer, and another stop() would cancel the new one
                             if (sync != iTimer)
                             {
-                                stop();
                                 return;
                             }
 
@@ -313,10 +313,10 @@ namespace SOLNOTEC.Support
                                 {
                                     lock (mLock)
                                     {
-                                        // Operation superceded - just halt
+                                        // Operation superceded - just halt; the stop() that superseded it already
+                                        // released this timer, and another stop() would cancel the new one
                                         if (sync != iTimer)
                                         {
-                                            stop();
                                             return;
                                         }
 
