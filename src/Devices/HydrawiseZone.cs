@@ -120,11 +120,11 @@ namespace SOLNOTEC.Devices
                     // has turned it off first.
                     zTimer = new SOLNOTECTimer(onRunCompleted, durationSeconds + cGraceSeconds, false, false);
                 }
-            }
 
-            bool result = isOn != this.isOn;
-            this.isOn = isOn;
-            return result;
+                bool result = isOn != this.isOn;
+                this.isOn = isOn;
+                return result;
+            }
         }
 
         private void onRunCompleted()
