@@ -162,8 +162,7 @@ namespace SOLNOTEC.Support
                     {
                         lock (mLock)
                         {
-                            // Operation superceded - just halt; the stop() that superseded it already
-                            // released this timer, and another stop() would cancel the new one
+                            // Operation superceded - just halt
                             if (sync != iTimer)
                             {
                                 return;
@@ -295,8 +294,7 @@ namespace SOLNOTEC.Support
                     {
                         lock (mLock)
                         {
-                            // Operation superceded - just halt; the stop() that superseded it already
-                            // released this timer, and another stop() would cancel the new one
+                            // Operation superceded - just halt
                             if (sync != iTimer)
                             {
                                 return;
@@ -313,8 +311,7 @@ namespace SOLNOTEC.Support
                                 {
                                     lock (mLock)
                                     {
-                                        // Operation superceded - just halt; the stop() that superseded it already
-                                        // released this timer, and another stop() would cancel the new one
+                                        // Operation superceded - just halt
                                         if (sync != iTimer)
                                         {
                                             return;
