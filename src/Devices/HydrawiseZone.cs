@@ -118,7 +118,8 @@ namespace SOLNOTEC.Devices
                 {
                     // For example a 600 second run is cleared locally after 630 seconds if no poll
                     // has turned it off first.
-                    zTimer = new SOLNOTECTimer(onRunCompleted, durationSeconds + cGraceSeconds, false, false);
+                    SOLNOTECTimer timer = null;
+                    timer = zTimer = new SOLNOTECTimer(() => onRunCompleted(timer), durationSeconds + cGraceSeconds, false, false);
                 }
 
                 bool result = isOn != this.isOn;
@@ -127,14 +128,21 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void onRunCompleted()
+        private void onRunCompleted(SOLNOTECTimer sync)
         {
             onConsole?.Invoke($"Hydrawise.Zone({Number}) -> onRunCompleted()");
             try
             {
                 // Listeners are told only when the zone was still marked on, so a poll that
-                // already stopped it gives no second update.
-                if (SetRunning(false, 0)) { Controller.NotifyZoneUpdated(this); }
+                // already stopped it gives no second update. A timer already replaced by a newer
+                // run leaves that run alone.
+                bool changed;
+                lock (keyTimerSync)
+                {
+                    if (sync != zTimer) { return; }
+                    changed = SetRunning(false, 0);
+                }
+                if (changed) { Controller.NotifyZoneUpdated(this); }
             }
             catch (Exception e)
             {
