@@ -100,6 +100,11 @@ public class ExtensionTests : IDisposable
     public void Standby_suspends_and_resumes_the_controller()
     {
         Assert.Null(apply(mCloud.Url, "KEY"));
+        // A suspension made elsewhere shows after the status read that follows a zone command.
+        lock (mCloud.Zones) { mCloud.Zones.ForEach((zone) => zone.SuspendedUntil = DateTime.UtcNow.AddDays(1)); }
+        mExtension.nd.command("extension.1", CPLLCSDKConstants.constantCommandStop);
+        Assert.True(SpinWait.SpinUntil(() => shown("extension.standby") == "on", 30000));
+
         mExtension.nd.command("extension.standby", "on");
         Assert.All(mCloud.Zones, (zone) => Assert.True(zone.SuspendedUntil > DateTime.UtcNow.AddDays(300)));
         Assert.Equal("on", shown("extension.standby"));

@@ -401,6 +401,9 @@ namespace SOLNOTEC.SDK.Hydrawise
 		public override void onUpdate()
         {
             onConsole?.Invoke($"Extension{constantHydrawise}.onUpdate");
+            // A status read (checkStatus) may find the controller suspended or resumed; with no
+            // linked controller, standby shows as off.
+            mList.setStandby(mHydrawise?.isSuspended ?? false);
             mList.updateUI();
         }
         #endregion
