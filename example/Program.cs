@@ -19,7 +19,7 @@ driver.onInitialize();
 var values = new Dictionary<string, DriverEntityValue?>()
 {
     [CPLLCSDKConstants.attributeURL] = new DriverEntityValue(args.Length > 0 ? args[0] : string.Empty),
-    [CPLLCSDKConstants.attributeSparkKey] = new DriverEntityValue(args.Length > 1 ? args[1] : string.Empty),
+    [CPLLCSDKConstants.attributeAPIKey] = new DriverEntityValue(args.Length > 1 ? args[1] : string.Empty),
     [CPLLCSDKConstants.attributeLicenseKey] = new DriverEntityValue(args.Length > 2 ? args[2] : string.Empty)
 };
 ConfigurationItemErrors errors = driver.ConfigurationController.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Apply, "configuration", values);

@@ -44,7 +44,7 @@ public class ExtensionTests : IDisposable
         var values = new Dictionary<string, DriverEntityValue?>()
         {
             [CPLLCSDKConstants.attributeURL] = new DriverEntityValue(url),
-            [CPLLCSDKConstants.attributeSparkKey] = new DriverEntityValue(key),
+            [CPLLCSDKConstants.attributeAPIKey] = new DriverEntityValue(key),
             [CPLLCSDKConstants.attributeLicenseKey] = new DriverEntityValue(licenseKey),
             [CPLLCSDKConstants.attributeNativePools] = new DriverEntityValue(nativePools)
         };
@@ -66,7 +66,7 @@ public class ExtensionTests : IDisposable
         Assert.Equal(CPLLCSDKConstants.attributeURL, Assert.Single(apply(string.Empty, "KEY")).Key);
         Assert.All(names(), Assert.Null);
 
-        Assert.Equal(CPLLCSDKConstants.propertyErrorInvalidToken, apply(mCloud.Url, "WRONG")[CPLLCSDKConstants.attributeSparkKey]);
+        Assert.Equal(CPLLCSDKConstants.propertyErrorInvalidToken, apply(mCloud.Url, "WRONG")[CPLLCSDKConstants.attributeAPIKey]);
         Assert.All(names(), Assert.Null);
 
         Assert.Null(apply(mCloud.Url, "KEY"));
@@ -87,7 +87,7 @@ public class ExtensionTests : IDisposable
         Assert.InRange((mCloud.Zones[1].RunUntil - DateTime.UtcNow).TotalSeconds, 50, 60);
         Assert.Equal(CPLLCSDKConstants.constantStateSetStart, shown("extension.2.state"));
         Assert.Equal(CPLLCSDKConstants.constantTileStart, shown("extension.tile"));
-        Assert.Equal(new[] { $"extension.2 {CPLLCSDKConstants.constantStateExitStart}" }, heard());
+        Assert.Equal(new[] { $"extension.2 {CPLLCSDKConstants.constantEventStart}" }, heard());
 
         Assert.True(mExtension.nd.command("extension.2", CPLLCSDKConstants.constantCommandStop));
         Assert.True(mCloud.Zones[1].RunUntil < DateTime.UtcNow);

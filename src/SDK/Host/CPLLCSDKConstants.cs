@@ -40,14 +40,14 @@ namespace SOLNOTEC.SDK.Host
 
         public const string constantStateSetStart = "Watering";
         public const string constantStateSetStop = "Off";
-        public const string constantStateExitStart = "Started";
+        public const string constantEventStart = "Started";
         public const string constantEventStop = "Stopped";
         public const string constantTileStart = "Watering";
 
         public const string attributeURL = "url";
         public const string propertyApiURL = "API URL";
         public const string defaultURL = "https://api.hydrawise.com/api/v1/";
-        public const string attributeSparkKey = "apiKey";
+        public const string attributeAPIKey = "apiKey";
         public const string propertyAPIKey = "API key";
         public const string propertyAPIDescription = "The API key of the Hydrawise account (Account Details)";
         #endregion

@@ -12,7 +12,7 @@ namespace SOLNOTEC.SDK.Hydrawise
 
         private SOLNOTEC.SDK.Device.CPLLCSDKDeviceListRelays mList;
         private SOLNOTEC.Devices.SOLNOTECHydrawise mHydrawise;
-        private string mHydra = string.Empty;
+        private string mLinkSettings = string.Empty;
         #endregion
 
         #region "Constructors/Destructors"
@@ -55,7 +55,7 @@ namespace SOLNOTEC.SDK.Hydrawise
                 ui.CommandOff = SOLNOTEC.SDK.Host.CPLLCSDKConstants.constantCommandStop;
                 ui.StateOn = constantStateSetStart;
                 ui.StateOff = constantStateSetStop;
-                ui.EventOn = constantStateExitStart;
+                ui.EventOn = constantEventStart;
                 ui.EventOff = constantEventStop;
                 ui.TileOn = constantTileStart;
 
@@ -155,7 +155,7 @@ namespace SOLNOTEC.SDK.Hydrawise
         {
             onConsole?.Invoke("Extension.addAttributes");
             nd.addString(attributeURL, propertyApiURL, defaultURL, string.Empty, true, false);
-            nd.addString(attributeSparkKey, propertyAPIKey, propertyAPIDescription, string.Empty, false, false);
+            nd.addString(attributeAPIKey, propertyAPIKey, propertyAPIDescription, string.Empty, false, false);
         }
         #endregion
 
@@ -216,7 +216,7 @@ namespace SOLNOTEC.SDK.Hydrawise
         {
             onConsole?.Invoke("Extension.CreateDevice");
             string uri = (nd.getString(attributeURL) ?? string.Empty).Trim();
-            string token = (nd.getString(attributeSparkKey) ?? string.Empty).Trim();
+            string token = (nd.getString(attributeAPIKey) ?? string.Empty).Trim();
 
             string uname = SOLNOTEC.License.SOLNOTECLicenseFiles.isDevelopment() ? (nd.getString(attributeUsername) ?? string.Empty).Trim() : string.Empty;
             long passwd = SOLNOTEC.License.SOLNOTECLicenseFiles.isDevelopment() ? nd.getLong(attributePassword) : 0;
@@ -234,7 +234,7 @@ namespace SOLNOTEC.SDK.Hydrawise
             // change of settings.
             string combo = uri + '|' + token + '|' + private_api;
 
-            if ((combo == mHydra) && (mHydrawise != null) && mHydrawise.isLinked)
+            if ((combo == mLinkSettings) && (mHydrawise != null) && mHydrawise.isLinked)
             {
                 return;
             }
@@ -276,9 +276,9 @@ namespace SOLNOTEC.SDK.Hydrawise
                 {
                     eDict.Add(attributeURL, propertyErrorInvalidURL);
                 }
-                if (hasLoginError && !eDict.ContainsKey(attributeSparkKey))
+                if (hasLoginError && !eDict.ContainsKey(attributeAPIKey))
                 {
-                    eDict.Add(attributeSparkKey, propertyErrorInvalidToken);
+                    eDict.Add(attributeAPIKey, propertyErrorInvalidToken);
                 }
                 if (!hasAddressError && !hasLoginError)
                 {
@@ -304,7 +304,7 @@ namespace SOLNOTEC.SDK.Hydrawise
             mHydrawise.onUpdate = deviceUpdated;
             mHydrawise.onStatus = checkStatus;
 
-            mHydra = combo;
+            mLinkSettings = combo;
 
             onConsole?.Invoke($"Extension{constantHydrawise}.CreateDevice: Linked '{constantHydrawise}' = '{mHydrawise}' -> Zone count = '{zones.Count}'");
         }
