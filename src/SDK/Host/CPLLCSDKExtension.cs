@@ -65,7 +65,7 @@ namespace SOLNOTEC.SDK.Host
         /// Any exception is reported through onException rather than thrown, so a failure part way
         /// leaves later steps (licensing, debugging) unset.
         /// </summary>
-        protected CPLLCSDKExtension (Crestron.DeviceDrivers.EntityModel.DriverControllerCreationArgs args, Crestron.DeviceDrivers.SDK.DriverImplementationResources resources, SOLNOTEC.BaseClass.SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, string module) : base(args, resources, "extension")
+        protected CPLLCSDKExtension (Crestron.DeviceDrivers.EntityModel.DriverControllerCreationArgs args, Crestron.DeviceDrivers.SDK.DriverImplementationResources resources, SOLNOTEC.BaseClass.SOLNOTECBaseDevice device, CPLLCSDKDeviceSettings settings, string module) : base(args, resources, CPLLCSDKConstants.constantExtension)
         {
             try
             {
@@ -312,9 +312,7 @@ namespace SOLNOTEC.SDK.Host
                     SOLNOTEC.Support.SOLNOTECFile.WriteAtomic(directory, CPLLCSDKConstants.constantNative, CPLLCSDKConstants.fileDescriptionNative);
                 }
 
-                // Non-short-circuit &, which gives the same result here since both operands are
-                // bools.
-                if (!native & isOn)
+                if (!native && isOn)
                 {
                     System.IO.File.Delete(path);
                 }

@@ -245,8 +245,8 @@ namespace SOLNOTEC.SDK.Hydrawise
             bool hasLoginError = false;
 
             mHydrawise = new Devices.SOLNOTECHydrawise();
-            mHydrawise.onConsole = (isTesting ? (System.Action<string>)toConsole : null);
-            mHydrawise.onException = (System.Action<string, System.Exception>)this.onException;
+            mHydrawise.onConsole = isTesting ? toConsole : null;
+            mHydrawise.onException = this.onException;
             // The error text is matched on "token" and "cannot" to tell a login error from an
             // address error.
             mHydrawise.onError = (message) =>
@@ -380,7 +380,7 @@ namespace SOLNOTEC.SDK.Hydrawise
                 return;
             }
 
-            hz.RunSeconds = (minutes > 0) ? (int)System.Math.Min(minutes * 60, 21600L) : 0;
+            hz.RunSeconds = (minutes > 0) ? (int)System.Math.Min(minutes * 60, SOLNOTEC.Devices.SOLNOTECHydrawise.cMaxSeconds) : 0;
         }
         #endregion
 
