@@ -20,7 +20,7 @@ namespace SOLNOTEC.Devices
         
         private DateTime zGraceUntilUtc;
 
-        private readonly object keyTimerSync = new object();
+        private readonly object zTimerSync = new object();
         private SOLNOTECTimer zTimer;
 
         public HydrawiseZone(SOLNOTECHydrawise controller, int number, long relayId, string name)
@@ -110,7 +110,7 @@ namespace SOLNOTEC.Devices
         internal bool SetRunning(bool isOn, int durationSeconds)
         {
             onConsole?.Invoke($"Hydrawise.Zone({Number}) -> setPublishedRunState() -> isOn: {isOn}, Seconds: {durationSeconds}");
-            lock (keyTimerSync)
+            lock (zTimerSync)
             {
                 zTimer?.Dispose();
                 zTimer = null;
@@ -128,7 +128,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void onRunCompleted(SOLNOTECTimer sync)
+        private void onRunCompleted(SOLNOTECTimer timer)
         {
             onConsole?.Invoke($"Hydrawise.Zone({Number}) -> onRunCompleted()");
             try
@@ -137,9 +137,9 @@ namespace SOLNOTEC.Devices
                 // already stopped it gives no second update. A timer already replaced by a newer
                 // run leaves that run alone.
                 bool changed;
-                lock (keyTimerSync)
+                lock (zTimerSync)
                 {
-                    if (sync != zTimer) { return; }
+                    if (timer != zTimer) { return; }
                     changed = SetRunning(false, 0);
                 }
                 if (changed) { Controller.NotifyZoneUpdated(this); }
@@ -163,7 +163,7 @@ namespace SOLNOTEC.Devices
 
         internal void ReleaseTimer()
         {
-            lock (keyTimerSync)
+            lock (zTimerSync)
             {
                 zTimer?.Dispose();
                 zTimer = null;

@@ -282,7 +282,7 @@ namespace SOLNOTEC.Devices
 
                 // Any pending update flag or a previous offline state forces every zone to be
                 // reported again on this read, so listeners resync after an outage.
-                bool wasOnline = zIsUpdating || !isOnline; zIsUpdating = false;
+                bool resync = zIsUpdating || !isOnline; zIsUpdating = false;
                 isOnline = true;
 
                 HashSet<int> availableNumbers = new HashSet<int>();
@@ -300,7 +300,7 @@ namespace SOLNOTEC.Devices
 
                     bool isSuspendedZone = zn.Time == cSuspendedTime || zn.Type == cSuspendedType;
                     bool isRunning = zn.Time == 1;
-                    int durationSeconds = isRunning ? (int)Math.Max(0, Math.Min(zn.Run ?? 0, 21600)) : 0;
+                    int durationSeconds = isRunning ? (int)Math.Max(0, Math.Min(zn.Run ?? 0, cMaxSeconds)) : 0;
 
                     if (isSuspendedZone) { suspendedZones++; }
 
@@ -318,10 +318,8 @@ namespace SOLNOTEC.Devices
                         lock (zZonesSync) { zZonesByNumber[number] = z; }
                     }
 
-                    // Non-short-circuit OR makes sure ApplyName always runs, even when an earlier
-                    // term is already true.
-                    bool update = (z.ApplyName(zn.Name) || !z.Enabled || !z.isAvailable 
-                        || z.isSuspended != isSuspendedZone) | wasOnline;
+                    bool update = z.ApplyName(zn.Name) || !z.Enabled || !z.isAvailable 
+                        || z.isSuspended != isSuspendedZone || resync;
                     z.SetEnabled(true);
                     z.isAvailable = true;
                     z.SetSuspended(isSuspendedZone);
@@ -348,12 +346,12 @@ namespace SOLNOTEC.Devices
 
                 // The controller counts as suspended only when every listed zone is suspended; an
                 // empty relay list never counts as suspended.
-                bool isSuspendedNz = availableNumbers.Count > 0 && suspendedZones == availableNumbers.Count;
+                bool allSuspended = availableNumbers.Count > 0 && suspendedZones == availableNumbers.Count;
                 // A recent setSuspended call holds the local value for cHoldSeconds so a lagging
                 // status read cannot flip it back.
-                if (zSuspendHoldUntilUtc <= now && isSuspendedNz != isSuspended) 
-                { setIsSuspended(isSuspendedNz); wasOnline = true; }
-                if (wasOnline) { onStatus?.Invoke(); }
+                if (zSuspendHoldUntilUtc <= now && allSuspended != isSuspended) 
+                { setIsSuspended(allSuspended); resync = true; }
+                if (resync) { onStatus?.Invoke(); }
 
                 return true;
             }
@@ -476,8 +474,8 @@ namespace SOLNOTEC.Devices
                 HydrawiseZone z; lock (zZonesSync) { zZonesByNumber.TryGetValue(number, out z); }
                 if (z == null) { return; }
 
-                string stAction = suspended ? string.Format("&custom={0}", getSuspendExpirationUtc()) : string.Empty;
-                if (!sendApiCommand(string.Format("suspend_zone&relay_id={0}", z.RelayId) + stAction)) { return; }
+                string stArgument = suspended ? string.Format("&custom={0}", getSuspendExpirationUtc()) : string.Empty;
+                if (!sendApiCommand(string.Format("suspend_zone&relay_id={0}", z.RelayId) + stArgument)) { return; }
 
                 z.SetSuspended(suspended);
                 onUpdate?.Invoke(z);
@@ -493,8 +491,7 @@ namespace SOLNOTEC.Devices
             int days = Math.Max(1, suspendDays);
             // Unix seconds for now plus the day count, at least one day; for example 365 days
             // gives about 31,536,000 seconds past the current time.
-            long seconds = (long)(DateTime.UtcNow.AddDays(days) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
-            return seconds;
+            return (long)(DateTime.UtcNow.AddDays(days) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         }
 
         private bool sendApiCommand(string arguments)
