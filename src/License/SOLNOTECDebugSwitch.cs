@@ -130,7 +130,7 @@ namespace SOLNOTEC.License
             Logger.Start();
             // The display hook is set only once, so calling setStart again keeps the existing
             // handler and does not replace it.
-            if (Logger.displayMessage == null) { Logger.displayMessage = setStart; }
+            if (Logger.displayMessage == null) { Logger.displayMessage = printMessage; }
         }
 
         private void onDebugException(string methodName, Exception exception)
@@ -139,7 +139,7 @@ namespace SOLNOTEC.License
         }
 
         private void onFileFlagChanged(bool isEnabled) { onDebugSwitchChanged(); }
-        private void setStart(string message) { CrestronConsole.PrintLine($"{zModuleName} -> {message}"); }
+        private void printMessage(string message) { CrestronConsole.PrintLine($"{zModuleName} -> {message}"); }
     #endregion
     }
 }

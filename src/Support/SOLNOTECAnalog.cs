@@ -156,14 +156,14 @@ namespace SOLNOTEC.Support
                     bool raise = target > analog;
 
                     // Determine interval in milliseconds and the number of event tick between each change
-                    int sync = iTimer;
+                    int sync = mTimerToken;
                     mTimer = new System.Timers.Timer(millis) { AutoReset = true };
                     mTimer.Elapsed += (s, e) =>
                     {
                         lock (mLock)
                         {
                             // Operation superceded - just halt
-                            if (sync != iTimer)
+                            if (sync != mTimerToken)
                             {
                                 return;
                             }
@@ -214,7 +214,7 @@ namespace SOLNOTEC.Support
         {
             if (percentage <= 0)
             {
-                return 0;
+                return Crestron0Percent;
             }
             if (percentage >= 100)
             {
@@ -271,8 +271,8 @@ namespace SOLNOTEC.Support
         private Timer mTimer;
 
         // Advanced sync
-        private int iTimer = 0;
-        private int mDirty;
+        private int mTimerToken = 0;
+        private int mDelivered;
         private int mVersion = 0;
         private int mEvent = 0;
         #endregion
@@ -286,7 +286,7 @@ namespace SOLNOTEC.Support
                 if (step(up)) {
 
                     // Determine interval in milliseconds and the number of event tick between each change
-                    int sync = iTimer;
+                    int sync = mTimerToken;
                     // The first repeat waits startTimer; the interval is at least 1 ms because
                     // Timer rejects zero.
                     mTimer = new System.Timers.Timer(System.Math.Max((int)startTimer, 1)) { AutoReset = false };
@@ -295,7 +295,7 @@ namespace SOLNOTEC.Support
                         lock (mLock)
                         {
                             // Operation superceded - just halt
-                            if (sync != iTimer)
+                            if (sync != mTimerToken)
                             {
                                 return;
                             }
@@ -305,14 +305,14 @@ namespace SOLNOTEC.Support
                             {
                                 // The token is refreshed for the new timer, which has a new
                                 // handler.
-                                sync = iTimer;
+                                sync = mTimerToken;
                                 mTimer = new System.Timers.Timer(System.Math.Max((int)incrementTimer, 1)) { AutoReset = false };
                                 mTimer.Elapsed += (s2, e2) =>
                                 {
                                     lock (mLock)
                                     {
                                         // Operation superceded - just halt
-                                        if (sync != iTimer)
+                                        if (sync != mTimerToken)
                                         {
                                             return;
                                         }
@@ -321,7 +321,7 @@ namespace SOLNOTEC.Support
                                         if (step(up))
                                         {
                                             // Keep looping
-                                            sync = iTimer;
+                                            sync = mTimerToken;
                                             // The same non-repeating timer is restarted for the
                                             // next step.
                                             mTimer.Start();
@@ -384,7 +384,7 @@ namespace SOLNOTEC.Support
         private void stop() {
             // Incrementing the token tells any pending tick it has been superseded, even if its
             // timer already fired.
-            ++iTimer;
+            ++mTimerToken;
             if (mTimer != null) {
                 mTimer.Stop();
                 mTimer.Dispose();
@@ -414,11 +414,11 @@ namespace SOLNOTEC.Support
                     lock (mLock)
                     {
                         // Exit, caught up
-                        if (mVersion == mDirty)
+                        if (mVersion == mDelivered)
                             break;
 
                         // Mark the snapshot version this pump is delivering
-                        mDirty = mVersion;
+                        mDelivered = mVersion;
 
                         value = mUShortValue;
                     }
@@ -446,7 +446,7 @@ namespace SOLNOTEC.Support
             lock (mLock)
             {
                 // Exit, caught up
-                if (mVersion == mDirty)
+                if (mVersion == mDelivered)
                     return;
             }
 
